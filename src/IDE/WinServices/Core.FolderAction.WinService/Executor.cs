@@ -277,7 +277,6 @@ namespace Core.FolderAction.WinService
                             RB.Isor.Common.Services.Mail.SendEmail(mDb.dbESSRCB, sSubject, sBody, idUserFolderOwner, out eex);
                             log.Debug("Aut. Close " + req.IdFolder + " Send Mail to " + idUserFolderOwner.ToString());
                         }
-                        return;
                     }
                 }
                 else log.Error("Aut. Close " + strErrorMsg_DocsNotApproved);
