@@ -3,7 +3,7 @@
 # Creates the databases isor (service) and isor_test (tests) anew, owned by role isor.
 set -e
 cd "$(dirname "$0")/.."
-if ! command -v mono-service >/dev/null || ! command -v pg_ctlcluster >/dev/null; then
+if ! command -v mono-service >/dev/null || ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel mono-4.0-service postgresql >/dev/null
 fi
