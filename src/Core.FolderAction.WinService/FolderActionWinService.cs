@@ -73,6 +73,7 @@ namespace Core.FolderAction.WinService
                 {
                     log.Error(e);
                 }
+                throw;
             }
         }
 

@@ -31,8 +31,9 @@ namespace Core.FolderAction.WinService.Tests
                 new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config + ".bad" });
             Service service = (Service)domain.CreateInstanceAndUnwrap(typeof(Service).Assembly.FullName, typeof(Service).FullName);
 
-            service.Start();
+            Exception error = Assert.Throws<Exception>(() => service.Start());
 
+            Assert.Equal("WinService Delay must be integer number value.", error.Message);
             Assert.False(service.Running);
             AppDomain.Unload(domain);
             Assert.Contains("WinService Delay must be integer number value.", Assert.Single(Mails("support@localhost")));
