@@ -47,35 +47,35 @@ namespace Core.FolderAction.WinService
 
         internal void SaveError(DBLib db, Exception ex)
         {
-            string hql = @"UPDATE ID_FOLDERACTION SET IDFOLDERACTIONSTATE = 5, EXECUTEDAT = @NOW, ERRORMSG = @E WHERE IDFOLDERACTION = @ID";
+            string sql = @"UPDATE ID_FOLDERACTION SET IDFOLDERACTIONSTATE = 5, EXECUTEDAT = @NOW, ERRORMSG = @E WHERE IDFOLDERACTION = @ID";
             ParameterCollection pc = new ParameterCollection(db);
             pc.AddLong("ID", IdFolderAction);
             pc.AddString("E", ex.ToString().CutString(3600));
             pc.AddDateTime("NOW", DateTime.Now);
-            db.ExecuteNonQuery(hql, pc);
+            db.ExecuteNonQuery(sql, pc);
         }
 
         internal void SaveExecuted(DBLib db)
         {
-            string hql = @"UPDATE ID_FOLDERACTION SET IDFOLDERACTIONSTATE = 4, EXECUTEDAT = @NOW WHERE IDFOLDERACTION = @ID";
+            string sql = @"UPDATE ID_FOLDERACTION SET IDFOLDERACTIONSTATE = 4, EXECUTEDAT = @NOW WHERE IDFOLDERACTION = @ID";
             ParameterCollection pc = new ParameterCollection(db);
             pc.AddLong("ID", IdFolderAction);
             pc.AddDateTime("NOW", DateTime.Now);
-            db.ExecuteNonQuery(hql, pc);
+            db.ExecuteNonQuery(sql, pc);
         }
 
         private void GetNextWaiting(DBLib db)
         {
-            string hql = @"SELECT A.*, F.CODE FOLDERCODE FROM ID_FOLDERACTION A JOIN RM_FOLDER F ON F.IDFOLDER = A.IDFOLDER WHERE A.IDFOLDERACTIONSTATE = 2 ORDER BY A.REQUESTEDAT, A.ACTIONCODE";
-            DataTable dt = db.GetDataTable(hql, null);
+            string sql = @"SELECT A.*, F.CODE FOLDERCODE FROM ID_FOLDERACTION A JOIN RM_FOLDER F ON F.IDFOLDER = A.IDFOLDER WHERE A.IDFOLDERACTIONSTATE = 2 ORDER BY A.REQUESTEDAT, A.ACTIONCODE";
+            DataTable dt = db.GetDataTable(sql, null);
 
             if (dt.Rows.Count > 0)
             {
-                hql = @"UPDATE ID_FOLDERACTION SET IDFOLDERACTIONSTATE = 3, EXECSTARTEDAT = @NOW WHERE IDFOLDERACTION = @ID"; 
+                sql = @"UPDATE ID_FOLDERACTION SET IDFOLDERACTIONSTATE = 3, EXECSTARTEDAT = @NOW WHERE IDFOLDERACTION = @ID"; 
                 ParameterCollection pc = new ParameterCollection(db);
                 pc.AddLong("ID", dt.Rows[0]["IDFOLDERACTION"]);
                 pc.AddDateTime("NOW", DateTime.Now);
-                db.ExecuteNonQuery(hql, pc);
+                db.ExecuteNonQuery(sql, pc);
 
                 IdFolderAction = Convert.ToInt64(dt.Rows[0]["IDFOLDERACTION"]);
 
@@ -97,11 +97,11 @@ namespace Core.FolderAction.WinService
 
             if (Action == ActionCode.MONITORINGREVIEW)
             {
-                string hql = @"SELECT * FROM ID_MONITORINGREVIEW WHERE IDFOLDERACTION = @ID ORDER BY IDMONITORINGREVIEW";
+                string sql = @"SELECT * FROM ID_MONITORINGREVIEW WHERE IDFOLDERACTION = @ID ORDER BY IDMONITORINGREVIEW";
                 ParameterCollection pc = new ParameterCollection(db);
                 pc.AddLong("ID", IdFolderAction);
 
-                DataTable dt = db.GetDataTable(hql, pc);
+                DataTable dt = db.GetDataTable(sql, pc);
 
                 foreach (DataRow row in dt.Rows)
                 {
@@ -118,21 +118,21 @@ namespace Core.FolderAction.WinService
 
         internal void SaveErrorTask(DBLib db, long idMonitoringReview, Exception ex)
         {
-            string hql = @"UPDATE ID_MONITORINGREVIEW SET EXECUTEDAT = @NOW, ERRORMSG = @E WHERE IDMONITORINGREVIEW = @ID";
+            string sql = @"UPDATE ID_MONITORINGREVIEW SET EXECUTEDAT = @NOW, ERRORMSG = @E WHERE IDMONITORINGREVIEW = @ID";
             ParameterCollection pc = new ParameterCollection(db);
             pc.AddLong("ID", idMonitoringReview);
             pc.AddString("E", ex.ToString().CutString(3600));
             pc.AddDateTime("NOW", DateTime.Now);
-            db.ExecuteNonQuery(hql, pc);
+            db.ExecuteNonQuery(sql, pc);
         }
 
         internal void SaveExecutedTask(DBLib db, long idMonitoringReview)
         {
-            string hql = @"UPDATE ID_MONITORINGREVIEW SET EXECUTEDAT = @NOW WHERE IDMONITORINGREVIEW = @ID";
+            string sql = @"UPDATE ID_MONITORINGREVIEW SET EXECUTEDAT = @NOW WHERE IDMONITORINGREVIEW = @ID";
             ParameterCollection pc = new ParameterCollection(db);
             pc.AddLong("ID", idMonitoringReview);
             pc.AddDateTime("NOW", DateTime.Now);
-            db.ExecuteNonQuery(hql, pc);
+            db.ExecuteNonQuery(sql, pc);
         }
     }
 

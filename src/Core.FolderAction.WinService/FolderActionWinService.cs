@@ -95,7 +95,7 @@ namespace Core.FolderAction.WinService
 
             while (true)
             {
-                Executor vCheckMailService = null;
+                Executor vExecutor = null;
                 try
                 {
                     vShouldExit = mShutDownEvent.WaitOne(mDelay, true);
@@ -104,8 +104,8 @@ namespace Core.FolderAction.WinService
                         return;
                     }
 
-                    vCheckMailService = new Executor(mDb);
-                    vCheckMailService.ExecuteNextRequest();
+                    vExecutor = new Executor(mDb);
+                    vExecutor.ExecuteNextRequest();
                 }
                 catch (Exception excp)
                 {
