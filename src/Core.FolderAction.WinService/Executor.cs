@@ -230,7 +230,7 @@ namespace Core.FolderAction.WinService
                 log.Debug("Aut. Close " + req.IdFolder + " GetLatestIdMainApprovalProcedure done");
 
                 long idDoc = isrFolder.GetFolderDocumentId(mDb.dbESSRCB, req.IdFolder, false, "C_CSTA/001");
-                isrClientStandpoint csta = new isrClientStandpoint(mDb.dbESSRCB, Convert.ToInt64(idDoc));
+                isrClientStandpoint csta = new isrClientStandpoint(mDb.dbESSRCB, idDoc);
                 csta.Note = strVyjKlienta;
                 csta.Save(req.IdUser, req.User);
                 log.Debug("Aut. Close " + req.IdFolder + " InsertClientStandpoin done");
@@ -273,8 +273,7 @@ namespace Core.FolderAction.WinService
                             Exception eex;
                             string sGroupTitle = isrFolder.GetFolderGroupTitle(mDb.dbESSRCB, req.IdFolder);
                             string sBody = string.Format(strMail_Body_ESS_CLOSE, folder.Code, sGroupTitle);
-                            string sSubject = strMail_Subject_ESS_CLOSE;
-                            RB.Isor.Common.Services.Mail.SendEmail(mDb.dbESSRCB, sSubject, sBody, idUserFolderOwner, out eex);
+                            RB.Isor.Common.Services.Mail.SendEmail(mDb.dbESSRCB, strMail_Subject_ESS_CLOSE, sBody, idUserFolderOwner, out eex);
                             log.Debug("Aut. Close " + req.IdFolder + " Send Mail to " + idUserFolderOwner.ToString());
                         }
                     }
